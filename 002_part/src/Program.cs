@@ -121,7 +121,7 @@ class Program
                             item.Value<string>("discount_reason"),
                             item.Value<string>("discount_reason_code"),
                             vatCat == "zero"
-                                ? VatCategory.ZeroPercent
+                                ? VatCategory.Zero
                                 : ((vatCat == "exempt")
                                    ? VatCategory.Exempt
                                    : ((vatCat == "out")
@@ -138,7 +138,7 @@ class Program
                         var vatCat = item.Value<string>("vat_cat") ?? string.Empty;
                         bill.AddDiscount(
                             vatCat == "zero"
-                                ? VatCategory.ZeroPercent
+                                ? VatCategory.Zero
                                 : ((vatCat == "exempt")
                                    ? VatCategory.Exempt
                                    : ((vatCat == "out")
@@ -158,7 +158,7 @@ class Program
                         var vatCat = item.Value<string>("vat_cat") ?? string.Empty;
                         bill.AddAddition(
                             vatCat == "zero"
-                                ? VatCategory.ZeroPercent
+                                ? VatCategory.Zero
                                 : ((vatCat == "exempt")
                                    ? VatCategory.Exempt
                                    : ((vatCat == "out")
