@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using Xunit;
 using Zatca2Lib;
@@ -17,7 +18,23 @@ public class ZatcaBillTests
     [Fact]
     public void SimplifiedInvoiceTotalsTruncateTheGroupTax()
     {
-        ZatcaBill bill = new ZatcaBill() { IsSimplified = true, Currency = "SAR", CurrencyToSAR = 1, Time = DateTime.Now };
+        // A Saudi Arabic locale has another calendar and decimal separator; the XML keeps neither.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+        try
+        {
+            TotalsAndDate();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    static void TotalsAndDate()
+    {
+        ZatcaBill bill = new ZatcaBill()
+            { IsSimplified = true, Currency = "SAR", CurrencyToSAR = 1, Time = new DateTime(2026, 12, 13, 10, 0, 0) };
         bill.AddItem("Pen", "PCE", 2, 5, 15, 1, "Promotion", "95", VatCategory.Standard);
         bill.AddItem("Ink", "PCE", 1, 2.37, 15, 0, "", "", VatCategory.Standard);
         bill.AddItem("Bread", "PCE", 1, 4, 15, 0, "", "", VatCategory.Zero);
@@ -27,6 +44,7 @@ public class ZatcaBillTests
 
         Assert.Equal("388", Text(doc, "cbc:InvoiceTypeCode"));
         Assert.Equal("0200000", Text(doc, "cbc:InvoiceTypeCode/@name"));
+        Assert.Equal("2026-12-13", Text(doc, "cbc:IssueDate"));
         Assert.Equal("15.37", Text(doc, "cac:LegalMonetaryTotal/cbc:LineExtensionAmount"));
         Assert.Equal("16.37", Text(doc, "cac:LegalMonetaryTotal/cbc:TaxExclusiveAmount"));
         // The standard group is 10.37: 15% of it is 1.5555, truncated to 1.55.

@@ -1,5 +1,6 @@
 using System;
 using System.Formats.Asn1;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Numerics;
@@ -221,7 +222,8 @@ namespace Zatca2Lib
             element.InnerText = qr;
 
             // Its digest is taken over the text as written here, which the document keeps.
-            string signedProperties = string.Format(SignedPropertiesXML, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+            string signedProperties = string.Format(SignedPropertiesXML,
+                DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                 HexDigest(certText), SecurityElement.Escape(cert.Issuer),
                 new BigInteger(cert.SerialNumberBytes.Span, isUnsigned: true, isBigEndian: true));
             XmlDocument extensions = new XmlDocument() { PreserveWhitespace = true };

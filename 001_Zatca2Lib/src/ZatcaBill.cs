@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 
 namespace Zatca2Lib
@@ -337,7 +338,7 @@ namespace Zatca2Lib
                 // and nothing after it.
                 billingReferenceID2.AppendChild(doc.CreateElement("cac", "InvoiceDocumentReference", Consts.Cacns))
                     .AppendChild(doc.CreateElement("cbc", "ID", Consts.Cbcns)).InnerText =
-                    $@"Invoice Number: {this.CreditDebitOrgBillReferenceNum}; Invoice Issue Date: {(!this.CreditDebitOrgBillDate.HasValue ? "" : this.CreditDebitOrgBillDate.Value.ToString("yyyy-MM-dd"))}";
+                    $@"Invoice Number: {this.CreditDebitOrgBillReferenceNum}; Invoice Issue Date: {(!this.CreditDebitOrgBillDate.HasValue ? "" : this.CreditDebitOrgBillDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))}";
             }
 
             // seq is written into the first AdditionalDocumentReference's UUID. This is the only
@@ -349,12 +350,12 @@ namespace Zatca2Lib
             // A null Time leaves the issue date, issue time and delivery date empty. The delivery
             // date always equals the issue date.
             doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'IssueDate']").InnerText =
-                !Time.HasValue ? "" : Time.Value.ToString("yyyy-MM-dd");
+                !Time.HasValue ? "" : Time.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'IssueTime']").InnerText =
-                !Time.HasValue ? "" : Time.Value.ToString("HH:mm:ss");
+                !Time.HasValue ? "" : Time.Value.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
             doc.SelectSingleNode(
                 "/*[local-name() = 'Invoice']/*[local-name() = 'Delivery']/*[local-name() = 'ActualDeliveryDate']").InnerText
-                = !Time.HasValue ? "" : Time.Value.ToString("yyyy-MM-dd");
+                = !Time.HasValue ? "" : Time.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
             doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'DocumentCurrencyCode']").InnerText =
                 Currency;
@@ -478,11 +479,11 @@ namespace Zatca2Lib
                 invoicedQuantity.SetAttribute("unitCode", item.Unit);
                 // Math.Round uses banker's rounding at the midpoint: 0.125 rounded to 2 places
                 // gives 0.12.
-                invoicedQuantity.InnerText = Math.Round(item.Amount,4).ToString();
+                invoicedQuantity.InnerText = Math.Round(item.Amount,4).ToString(CultureInfo.InvariantCulture);
 
                 XmlElement lineExtensionAmount = (XmlElement)element.AppendChild(doc.CreateElement("cbc", "LineExtensionAmount", Consts.Cbcns));
                 lineExtensionAmount.SetAttribute("currencyID", Currency);
-                lineExtensionAmount.InnerText = Math.Round((item.Amount * item.Price) - item.Discount, 2).ToString();
+                lineExtensionAmount.InnerText = Math.Round((item.Amount * item.Price) - item.Discount, 2).ToString(CultureInfo.InvariantCulture);
 
                 // A positive discount is an allowance and a negative one is a charge. The amount
                 // is always written as a magnitude.
@@ -497,7 +498,7 @@ namespace Zatca2Lib
                         = item.DiscountReason;
                     XmlElement discountAmount = (XmlElement)allowanceCharge.AppendChild(doc.CreateElement("cbc", "Amount", Consts.Cbcns));
                     discountAmount.SetAttribute("currencyID", Currency);
-                    discountAmount.InnerText = Math.Round(Math.Abs(item.Discount), 2).ToString();
+                    discountAmount.InnerText = Math.Round(Math.Abs(item.Discount), 2).ToString(CultureInfo.InvariantCulture);
                 }
 
                 XmlElement lineTaxTotal = (XmlElement)element.AppendChild(doc.CreateElement("cac", "TaxTotal", Consts.Cacns));
@@ -505,13 +506,13 @@ namespace Zatca2Lib
                 taxAmount.SetAttribute("currencyID", Currency);
                 // Per-line tax is rounded here. Header totals come from AddTax's truncated group
                 // taxes rather than from summing these values.
-                taxAmount.InnerText = Math.Round(((item.Amount * item.Price) - item.Discount) * item.VatRate / 100.0, 2).ToString();
+                taxAmount.InnerText = Math.Round(((item.Amount * item.Price) - item.Discount) * item.VatRate / 100.0, 2).ToString(CultureInfo.InvariantCulture);
 
                 var roundingAmount = (XmlElement)lineTaxTotal.AppendChild(doc.CreateElement("cbc", "RoundingAmount", Consts.Cbcns));
                 roundingAmount.SetAttribute("currencyID", Currency);
                 // Line net plus VAT, e.g. 25 at 15% gives 28.75.
                 roundingAmount.InnerText =
-                    Math.Round(((item.Amount * item.Price) - item.Discount) * (1.0 + item.VatRate / 100.0), 2).ToString();
+                    Math.Round(((item.Amount * item.Price) - item.Discount) * (1.0 + item.VatRate / 100.0), 2).ToString(CultureInfo.InvariantCulture);
 
                 XmlElement itemElement = (XmlElement)element.AppendChild(doc.CreateElement("cac", "Item", Consts.Cacns));
                 itemElement.AppendChild(doc.CreateElement("cbc", "Name", Consts.Cbcns)).InnerText = item.Material;
@@ -523,7 +524,7 @@ namespace Zatca2Lib
                 XmlElement priceElement = (XmlElement)element.AppendChild(doc.CreateElement("cac", "Price", Consts.Cacns));
                 var priceAmount =  (XmlElement)priceElement.AppendChild(doc.CreateElement("cbc", "PriceAmount", Consts.Cbcns));
                 priceAmount.SetAttribute("currencyID", Currency);
-                priceAmount.InnerText = Math.Round(item.Price, 2).ToString();
+                priceAmount.InnerText = Math.Round(item.Price, 2).ToString(CultureInfo.InvariantCulture);
             }
 
             // Subtotals go into the first TaxTotal, which is in document currency. The SAR
@@ -536,11 +537,11 @@ namespace Zatca2Lib
                 
                 XmlElement taxableAmount =  (XmlElement)element.AppendChild(doc.CreateElement("cbc", "TaxableAmount", Consts.Cbcns));
                 taxableAmount.SetAttribute("currencyID", Currency);
-                taxableAmount.InnerText = Math.Round(tax.Amount, 2).ToString();
+                taxableAmount.InnerText = Math.Round(tax.Amount, 2).ToString(CultureInfo.InvariantCulture);
 
                 XmlElement txAmount =  (XmlElement)element.AppendChild(doc.CreateElement("cbc", "TaxAmount", Consts.Cbcns));
                 txAmount.SetAttribute("currencyID", Currency);
-                txAmount.InnerText = Math.Round(tax.Tax, 2).ToString();
+                txAmount.InnerText = Math.Round(tax.Tax, 2).ToString(CultureInfo.InvariantCulture);
 
                 CreateTaxCategoryNode(element, tax.VatCategory,
                     tax.VatRate, this.VatReasonCodeStr(tax.VatCategory), this.VatReasonStr(tax.VatCategory), isClassified:false);
@@ -568,7 +569,7 @@ namespace Zatca2Lib
                     .InnerText = addition.Reason;
                 XmlElement addAmount = (XmlElement)additionEle.AppendChild(doc.CreateElement("cbc", "Amount", Consts.Cbcns));
                 addAmount.SetAttribute("currencyID", Currency);
-                addAmount.InnerText = Math.Round(Math.Abs(addition.Amount), 2).ToString();
+                addAmount.InnerText = Math.Round(Math.Abs(addition.Amount), 2).ToString(CultureInfo.InvariantCulture);
 
                 this.CreateTaxCategoryNode(additionEle, addition.VatCategory,
                     addition.VatRate, this.VatReasonCodeStr(addition.VatCategory), this.VatReasonStr(addition.VatCategory), isClassified: false);
@@ -578,23 +579,23 @@ namespace Zatca2Lib
             element.SetAttribute("currencyID", Currency);
             // Adding allowances back and removing charges recovers the line sum. With lines of
             // 100, a discount of 10 and a charge of 5, Total is 95 and 95 + 10 − 5 = 100.
-            element.InnerText = (Math.Round(100.0 * (Total + DiscountSum - AdditionSum)) / 100.0).ToString();
+            element.InnerText = (Math.Round(100.0 * (Total + DiscountSum - AdditionSum)) / 100.0).ToString(CultureInfo.InvariantCulture);
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'LegalMonetaryTotal']/*[local-name() = 'TaxExclusiveAmount']");
             element.SetAttribute("currencyID", Currency);
-            element.InnerText = (Math.Round(100.0 * (Total)) / 100.0).ToString();
+            element.InnerText = (Math.Round(100.0 * (Total)) / 100.0).ToString(CultureInfo.InvariantCulture);
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'LegalMonetaryTotal']/*[local-name() = 'TaxInclusiveAmount']");
             element.SetAttribute("currencyID", Currency);
-            element.InnerText = (Math.Round(100.0 * (Total + TaxTotal)) / 100.0).ToString();
+            element.InnerText = (Math.Round(100.0 * (Total + TaxTotal)) / 100.0).ToString(CultureInfo.InvariantCulture);
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'LegalMonetaryTotal']/*[local-name() = 'AllowanceTotalAmount']");
             element.SetAttribute("currencyID", Currency);
-            element.InnerText = (Math.Round(100.0 * (DiscountSum)) / 100.0).ToString();
+            element.InnerText = (Math.Round(100.0 * (DiscountSum)) / 100.0).ToString(CultureInfo.InvariantCulture);
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'LegalMonetaryTotal']/*[local-name() = 'ChargeTotalAmount']");
             element.SetAttribute("currencyID", Currency);
-            element.InnerText = (Math.Round(100.0 * (AdditionSum)) / 100.0).ToString();
+            element.InnerText = (Math.Round(100.0 * (AdditionSum)) / 100.0).ToString(CultureInfo.InvariantCulture);
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'LegalMonetaryTotal']/*[local-name() = 'PayableAmount']");
             element.SetAttribute("currencyID", Currency);
             // Payable equals tax-inclusive because PrepaidAmount is always 0.00.
-            element.InnerText = (Math.Round(100.0 * (Total + TaxTotal)) / 100.0).ToString();
+            element.InnerText = (Math.Round(100.0 * (Total + TaxTotal)) / 100.0).ToString(CultureInfo.InvariantCulture);
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'LegalMonetaryTotal']/*[local-name() = 'PrepaidAmount']");
             element.SetAttribute("currencyID", Currency);
             element.InnerText = "0.00";
@@ -603,13 +604,13 @@ namespace Zatca2Lib
             // TaxTotal is inserted.
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'TaxTotal']/*[local-name() = 'TaxAmount']");
             element.SetAttribute("currencyID", Currency);
-            element.InnerText = (Math.Round(100.0 * TaxTotal) / 100.0).ToString();
+            element.InnerText = (Math.Round(100.0 * TaxTotal) / 100.0).ToString(CultureInfo.InvariantCulture);
             element = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']").InsertBefore(doc.CreateElement("cac",
                 "TaxTotal", Consts.Cacns), doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'LegalMonetaryTotal']"));
             element = (XmlElement)element.AppendChild(doc.CreateElement("cbc", "TaxAmount", Consts.Cbcns));
             element.SetAttribute("currencyID", "SAR");
             // Example: a TaxTotal of 15 with CurrencyToSAR 3.75 gives 56.25.
-            element.InnerText = Math.Round((TaxTotal) * CurrencyToSAR, 2).ToString();
+            element.InnerText = Math.Round((TaxTotal) * CurrencyToSAR, 2).ToString(CultureInfo.InvariantCulture);
 
             // Added last so that none of the earlier lookups of the first
             // AdditionalDocumentReference can match it.
@@ -647,7 +648,7 @@ namespace Zatca2Lib
             ((XmlElement)element.AppendChild(doc.CreateElement("cbc", "ID", Consts.Cbcns))).InnerText = VatCategoryStr(vatCategory);
             // Keeps up to four decimals: 15.123456 becomes 1512.3456, rounds to 1512.35, then
             // becomes 15.1235.
-            element.AppendChild(doc.CreateElement("cbc", "Percent", Consts.Cbcns)).InnerText = (Math.Round(vatRate * 100.0, 2) / 100.0).ToString();
+            element.AppendChild(doc.CreateElement("cbc", "Percent", Consts.Cbcns)).InnerText = (Math.Round(vatRate * 100.0, 2) / 100.0).ToString(CultureInfo.InvariantCulture);
 
             // The exemption code and reason appear only in TaxCategory and only for categories
             // other than Standard. They come straight from the bill's reason fields, which may be

@@ -98,7 +98,7 @@ class Program
                 }
                 catch
                 {
-                    bill.CreditDebitOrgBillDate = DateTime.Now;
+                    bill.CreditDebitOrgBillDate = null;
                 }
                 bill.ZeroVatReason = obj.Value<string>("zero_vat_reason") ?? string.Empty;
                 bill.ZeroVatReasonCode = obj.Value<string>("zero_vat_reason_code") ?? string.Empty;
