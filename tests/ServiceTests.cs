@@ -21,7 +21,7 @@ public class ServiceFixture : IDisposable
     public ServiceFixture()
     {
         Stub = Start("ZatcaStub.dll", "18053 " + Otp);
-        Service = Start("part.dll", "");
+        Service = Start("Zatca2Service.dll", "");
         WaitForPort(18053);
         WaitForPort(8052);
     }
