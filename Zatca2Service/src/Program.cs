@@ -24,7 +24,6 @@ class Program
     {
         ZatcaResult res = new ZatcaResult();
         string responseText = JsonConvert.SerializeObject(res);
-        var ipAddress = context.Request.IsLocal;
 
         // get data from http request
         if (context.Request.HttpMethod.ToLower() == "post"
@@ -91,10 +90,10 @@ class Program
                 bill.CreditDebitReason = obj.Value<string>("credit_debit_reason") ?? string.Empty;
                 bill.PaymentMeansCode = obj.Value<string>("payment_means_code") ?? string.Empty;
                 bill.CreditDebitOrgBillReferenceNum = obj.Value<string>("credit_debit_org_num") ?? string.Empty;
-                string timestr2 = obj.Value<string>("credit_debit_org_date") ?? "";
+                string orgDatestr = obj.Value<string>("credit_debit_org_date") ?? "";
                 try
                 {
-                    bill.CreditDebitOrgBillDate = DateTime.ParseExact(timestr2, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    bill.CreditDebitOrgBillDate = DateTime.ParseExact(orgDatestr, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -114,10 +113,10 @@ class Program
                         var vatCat = item.Value<string>("vat_cat");
                         bill.AddItem(item.Value<string>("name"),
                             item.Value<string>("unit"),
-                            (double)item.Value<double>("quantity"),
-                            (double)item.Value<double>("price"),
-                            (double)item.Value<double>("vat_rate"),
-                            (double)item.Value<double>("discount"),
+                            item.Value<double>("quantity"),
+                            item.Value<double>("price"),
+                            item.Value<double>("vat_rate"),
+                            item.Value<double>("discount"),
                             item.Value<string>("discount_reason"),
                             item.Value<string>("discount_reason_code"),
                             vatCat == "zero"
