@@ -330,13 +330,13 @@ namespace Zatca2Lib
                 
                 // Placed before the first AdditionalDocumentReference. The PIH reference is added
                 // only at the end, so it cannot be the one matched here.
-                var billingReferenceID2 = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']").InsertBefore(
+                var billingReference = (XmlElement)doc.SelectSingleNode("/*[local-name() = 'Invoice']").InsertBefore(
                     doc.CreateElement("cac", "BillingReference", Consts.Cacns),
                     doc.SelectSingleNode("/*[local-name() = 'Invoice']/*[local-name() = 'AdditionalDocumentReference']"));
 
                 // When CreditDebitOrgBillDate is null, the text ends with "Invoice Issue Date: "
                 // and nothing after it.
-                billingReferenceID2.AppendChild(doc.CreateElement("cac", "InvoiceDocumentReference", Consts.Cacns))
+                billingReference.AppendChild(doc.CreateElement("cac", "InvoiceDocumentReference", Consts.Cacns))
                     .AppendChild(doc.CreateElement("cbc", "ID", Consts.Cbcns)).InnerText =
                     $@"Invoice Number: {this.CreditDebitOrgBillReferenceNum}; Invoice Issue Date: {(!this.CreditDebitOrgBillDate.HasValue ? "" : this.CreditDebitOrgBillDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))}";
             }
@@ -645,7 +645,7 @@ namespace Zatca2Lib
             {
                 element = (XmlElement)parent.AppendChild(doc.CreateElement("cac", "TaxCategory", Consts.Cacns));
             }
-            ((XmlElement)element.AppendChild(doc.CreateElement("cbc", "ID", Consts.Cbcns))).InnerText = VatCategoryStr(vatCategory);
+            element.AppendChild(doc.CreateElement("cbc", "ID", Consts.Cbcns)).InnerText = VatCategoryStr(vatCategory);
             // Keeps up to four decimals: 15.123456 becomes 1512.3456, rounds to 1512.35, then
             // becomes 15.1235.
             element.AppendChild(doc.CreateElement("cbc", "Percent", Consts.Cbcns)).InnerText = (Math.Round(vatRate * 100.0, 2) / 100.0).ToString(CultureInfo.InvariantCulture);
@@ -659,8 +659,8 @@ namespace Zatca2Lib
                 element.AppendChild(doc.CreateElement("cbc", "TaxExemptionReason", Consts.Cbcns)).InnerText = reason;
             }
 
-            ((XmlElement)((XmlElement)element.AppendChild(doc.CreateElement("cac", "TaxScheme", Consts.Cacns)))
-                .AppendChild(doc.CreateElement("cbc", "ID", Consts.Cbcns))).InnerText = "VAT";
+            element.AppendChild(doc.CreateElement("cac", "TaxScheme", Consts.Cacns))
+                .AppendChild(doc.CreateElement("cbc", "ID", Consts.Cbcns)).InnerText = "VAT";
 
             return element;
         }
